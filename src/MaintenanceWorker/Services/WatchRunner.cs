@@ -320,10 +320,10 @@ public sealed class WatchRunner : IDisposable
         _log.Add($"SIMULACIJA '{e.Name}': OKIDANJE na {shown} — suhi prolaz");
         if (e.Latch)
             _log.Add($"SIMULACIJA '{e.Name}': zasun bi se postavio (ne postavlja se)");
-        _actions.Run(e, shown, isSimulation: true);
+        _actions.Run(e, shown, sim: true);
         // Oporavak u simulaciji — RunReset je suh jednako kao Run
         _log.Add($"SIMULACIJA '{e.Name}': oporavak");
-        _actions.RunReset(e, shown, DateTime.Now, isSimulation: true);
+        _actions.RunReset(e, shown, DateTime.Now, sim: true);
         _log.Add($"SIMULACIJA '{e.Name}': kraj");
     }
 

@@ -935,7 +935,7 @@ public sealed class ActionRunner
     }
 
     /// <summary>Kao RunProc ali hvata stdout (za powershell upite); null na timeout.</summary>
-    static string? RunProcOut(string exe, string args, int timeoutMs)
+    internal static string? RunProcOut(string exe, string args, int timeoutMs)
     {
         var psi = new ProcessStartInfo(exe, args)
         { CreateNoWindow = true, UseShellExecute = false,
@@ -956,7 +956,7 @@ public sealed class ActionRunner
         catch { return null; }
     }
 
-    static int RunProc(string exe, string args, int timeoutMs)
+    internal static int RunProc(string exe, string args, int timeoutMs)
     {
         var psi = new ProcessStartInfo(exe, args) { CreateNoWindow = true, UseShellExecute = false,
             RedirectStandardOutput = true, RedirectStandardError = true };

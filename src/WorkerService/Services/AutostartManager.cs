@@ -1,0 +1,132 @@
+using System.Text;
+using System.Text.Json;
+using Microsoft.Win32;
+
+namespace MaintenanceWorker.Services;
+
+/// <summary>
+/// Autostart stavke (Run ključevi + zakazani zadatak istog imena): Disable ih uklanja
+/// i pamti u autostart-off.json, Enable vraća ono što je Disable spremio.
+/// Svaki korak ide u log; iznimke se ne propuštaju.
+/// </summary>
+public sealed class AutostartManager
+{
+    private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    private static readonly (RegistryHive Hive, RegistryView View)[] RunKeys =
+    {
+        (RegistryHive.CurrentUser, RegistryView.Default),
+        (RegistryHive.LocalMachine, RegistryView.Registry64),
+        (RegistryHive.LocalMachine, RegistryView.Registry32),
+    };
+
+    public sealed record RunValue(RegistryHive Hive, RegistryView View, string Data, RegistryValueKind Kind);
+    public sealed class Saved
+    {
+        public List<RunValue> Run { get; set; } = new();
+        public string? TaskXml { get; set; }
+    }
+
+    private static readonly object Lock = new();
+    private readonly WorkerLog _log;
+    private readonly string _path;
+
+    public AutostartManager(WorkerLog log, string baseDir)
+    {
+        _log = log;
+        _path = Path.Combine(baseDir, "autostart-off.json");
+    }
+
+    public void Disable(string name)
+    {
+        lock (Lock)
+        {
+            var all = Load();
+            var item = all.GetValueOrDefault(name) ?? new Saved();
+            foreach (var (hive, view) in RunKeys)
+            {
+                try
+                {
+                    using var b = RegistryKey.OpenBaseKey(hive, view);
+                    using var k = b.OpenSubKey(RunKey, writable: true);
+                    if (k?.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is not string data) continue;
+                    item.Run.Add(new RunValue(hive, view, data, k.GetValueKind(name)));
+                    k.DeleteValue(name);
+                    _log.Add($"AUTOSTART: '{name}' uklonjen iz {hive}\\Run ({view})");
+                }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {hive}\\Run: {ex.Message}"); }
+            }
+            try
+            {
+                var xml = ActionRunner.RunProcOut("schtasks", $"/Query /TN \"{name}\" /XML", 15000);
+                if (xml != null && xml.Contains("<Task"))
+                {
+                    int code = ActionRunner.RunProc("schtasks", $"/Delete /TN \"{name}\" /F", 15000);
+                    if (code == 0) item.TaskXml = xml;
+                    _log.Add($"AUTOSTART: '{name}' zadatak obrisan -> izlaz {code}");
+                }
+            }
+            catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' schtasks: {ex.Message}"); }
+            if (item.Run.Count == 0 && item.TaskXml == null)
+            {
+                _log.Add($"AUTOSTART: '{name}' — nema stavke za ukloniti");
+                return;
+            }
+            all[name] = item;
+            Save(all);
+        }
+    }
+
+    public void Enable(string name)
+    {
+        lock (Lock)
+        {
+            var all = Load();
+            if (!all.Remove(name, out var item))
+            {
+                _log.Add($"AUTOSTART: '{name}' — nema spremljene stavke za vratiti");
+                return;
+            }
+            foreach (var v in item.Run)
+            {
+                try
+                {
+                    using var b = RegistryKey.OpenBaseKey(v.Hive, v.View);
+                    using var k = b.CreateSubKey(RunKey, writable: true);
+                    k.SetValue(name, v.Data, v.Kind);
+                    _log.Add($"AUTOSTART: '{name}' vraćen u {v.Hive}\\Run ({v.View})");
+                }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {v.Hive}\\Run: {ex.Message}"); }
+            }
+            if (item.TaskXml != null)
+            {
+                try
+                {
+                    var xmlPath = Path.Combine(Path.GetTempPath(), $"mw-task-{Guid.NewGuid():N}.xml");
+                    File.WriteAllText(xmlPath, item.TaskXml, Encoding.Unicode);
+                    int code = ActionRunner.RunProc("schtasks", $"/Create /TN \"{name}\" /XML \"{xmlPath}\" /F", 15000);
+                    File.Delete(xmlPath);
+                    _log.Add($"AUTOSTART: '{name}' zadatak vraćen -> izlaz {code}");
+                }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' schtasks: {ex.Message}"); }
+            }
+            Save(all);
+        }
+    }
+
+    private Dictionary<string, Saved> Load()
+    {
+        try { return JsonSerializer.Deserialize<Dictionary<string, Saved>>(File.ReadAllText(_path)) ?? new(); }
+        catch { return new(); }
+    }
+
+    private void Save(Dictionary<string, Saved> all)
+    {
+        try
+        {
+            var tmp = _path + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(all));
+            File.Move(tmp, _path, overwrite: true);
+        }
+        catch (Exception ex) { _log.Add($"AUTOSTART: {Path.GetFileName(_path)}: {ex.Message}"); }
+    }
+}
