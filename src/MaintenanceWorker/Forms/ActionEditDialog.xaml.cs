@@ -50,7 +50,7 @@ public partial class ActionEditDialog : ThemedWindow
     /// </summary>
     private void ApplyTip()
     {
-        string tip = TipCombo.Text;
+        string tip = TipCombo.SelectedItem as string ?? TipCombo.Text; // Text se osvježi tek nakon SelectionChanged
         bool isMail = tip == "mail";
         bool noTarget = tip is "mail" or "ubij-drzaca" or "odblokiraj-sync" or "izoliraj" or "odizoliraj"
                               or "smrzni-drzaca" or "odmrzni" or "blokiraj-share" or "odblokiraj-share";
