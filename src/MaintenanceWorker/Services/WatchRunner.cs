@@ -290,7 +290,7 @@ public sealed class WatchRunner : IDisposable
     {
         var names = _status.Values.Where(s => s.Latched).Select(s => s.Name).ToList();
         if (names.Count == 0) { _log.Add("PONIŠTENO: nema zapisa sa zasunom"); return; }
-        foreach (var name in names) ResetEntry(name);
+        foreach (var name in names) ResetEntry(CmdFile.Safe(name));
     }
 
     // Reset jednog zapisa: procedura Poništi pa skidanje zasuna (okidanje opet dozvoljeno)
