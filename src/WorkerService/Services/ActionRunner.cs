@@ -332,7 +332,7 @@ public sealed class ActionRunner
             }
         }
         _mail.Send(_smtp, Sub(a.To, entry, file, trigger), subject, sb.ToString());
-        Journal(entry, "mail", a.To ?? _smtp?.To, false);
+        if (!sim) Journal(entry, "mail", a.To ?? _smtp?.To, false);
     }
 
     static string DescribeEntry(WatchEntry e) => e.Type switch
