@@ -49,7 +49,11 @@ public sealed class ConfigLoader
                 _log.Add($"KONFIG: '{name}' nečitljiv — {why}");
                 continue;
             }
-            if (path != ShadowPath) WriteAtomic(ShadowPath, text!);
+            if (path != ShadowPath)
+            {
+                try { WriteAtomic(ShadowPath, text!); }
+                catch (Exception ex) { _log.Add($"KONFIG: sjena nije osvježena — {ex.Message}"); }
+            }
             _log.Add($"KONFIG: učitan '{name}' ({cfg.Watch.Count} nadzornih zapisa)");
             LastLoadOk = true;
             return cfg;

@@ -43,6 +43,21 @@ public class EngineTests : ProgramFolder
     }
 
     [Fact]
+    public void ShadowThatCannotBeWrittenDoesNotStopTheStart()
+    {
+        WriteCfg($$"""{ "nadzor": [ { "name": "Mamac", "path": "{{Temp}}" } ] }""");
+        var blocked = Directory.CreateDirectory(Cfg + ".sjena.tmp");
+        try
+        {
+            StartEngine();
+
+            Assert.Equal(["Mamac"], State().Entries.Select(e => e.Name));
+            Assert.Contains("KONFIG: sjena nije osvježena", Log());
+        }
+        finally { StopEngine(); blocked.Delete(); }
+    }
+
+    [Fact]
     public void ConfigChangeIsReloadedUnreadableOneKeptAndDeletionAlarms()
     {
         WriteCfg($$"""{ "nadzor": [ { "name": "Prvi", "path": "{{Temp}}" } ] }""");
