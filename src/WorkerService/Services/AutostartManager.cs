@@ -7,7 +7,8 @@ namespace MaintenanceWorker.Services;
 /// <summary>
 /// Autostart stavke (Run ključevi + zakazani zadatak istog imena): Disable ih uklanja
 /// i pamti u autostart-off.json, Enable vraća ono što je Disable spremio.
-/// Svaki korak ide u log; iznimke se ne propuštaju.
+/// Run ključevi: CurrentUser, HKLM (64/32) i Run svakog učitanog korisničkog hivea (HKEY_USERS\S-1-5-21-…),
+/// jer je pod servisom CurrentUser hive sustavskog računa. Svaki korak ide u log; iznimke se ne propuštaju.
 /// </summary>
 public sealed class AutostartManager
 {
@@ -19,7 +20,8 @@ public sealed class AutostartManager
         (RegistryHive.LocalMachine, RegistryView.Registry32),
     };
 
-    public sealed record RunValue(RegistryHive Hive, RegistryView View, string Data, RegistryValueKind Kind);
+    /// <summary>Key = putanja Run ključa u hiveu (za HKEY_USERS s SID-om korisnika).</summary>
+    public sealed record RunValue(RegistryHive Hive, RegistryView View, string Data, RegistryValueKind Kind, string Key = RunKey);
     public sealed class Saved
     {
         public List<RunValue> Run { get; set; } = new();
@@ -42,18 +44,18 @@ public sealed class AutostartManager
         {
             var all = Load();
             var item = all.GetValueOrDefault(name) ?? new Saved();
-            foreach (var (hive, view) in RunKeys)
+            foreach (var (hive, view, key) in RunKeys.Select(r => (r.Hive, r.View, RunKey)).Concat(UserRunKeys()))
             {
                 try
                 {
                     using var b = RegistryKey.OpenBaseKey(hive, view);
-                    using var k = b.OpenSubKey(RunKey, writable: true);
+                    using var k = b.OpenSubKey(key, writable: true);
                     if (k?.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames) is not string data) continue;
-                    item.Run.Add(new RunValue(hive, view, data, k.GetValueKind(name)));
+                    item.Run.Add(new RunValue(hive, view, data, k.GetValueKind(name), key));
                     k.DeleteValue(name);
-                    _log.Add($"AUTOSTART: '{name}' uklonjen iz {hive}\\Run ({view})");
+                    _log.Add($"AUTOSTART: '{name}' uklonjen iz {hive}\\{key} ({view})");
                 }
-                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {hive}\\Run: {ex.Message}"); }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {hive}\\{key}: {ex.Message}"); }
             }
             try
             {
@@ -91,11 +93,11 @@ public sealed class AutostartManager
                 try
                 {
                     using var b = RegistryKey.OpenBaseKey(v.Hive, v.View);
-                    using var k = b.CreateSubKey(RunKey, writable: true);
+                    using var k = b.CreateSubKey(v.Key, writable: true);
                     k.SetValue(name, v.Data, v.Kind);
-                    _log.Add($"AUTOSTART: '{name}' vraćen u {v.Hive}\\Run ({v.View})");
+                    _log.Add($"AUTOSTART: '{name}' vraćen u {v.Hive}\\{v.Key} ({v.View})");
                 }
-                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {v.Hive}\\Run: {ex.Message}"); }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {v.Hive}\\{v.Key}: {ex.Message}"); }
             }
             if (item.TaskXml != null)
             {
@@ -111,6 +113,21 @@ public sealed class AutostartManager
             }
             Save(all);
         }
+    }
+
+    /// <summary>Run ključevi učitanih korisničkih hiveova (S-1-5-21-…, bez _Classes).</summary>
+    private List<(RegistryHive, RegistryView, string)> UserRunKeys()
+    {
+        var keys = new List<(RegistryHive, RegistryView, string)>();
+        try
+        {
+            using var users = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);
+            foreach (var sid in users.GetSubKeyNames())
+                if (sid.StartsWith("S-1-5-21-") && !sid.EndsWith("_Classes"))
+                    keys.Add((RegistryHive.Users, RegistryView.Default, sid + "\\" + RunKey));
+        }
+        catch (Exception ex) { _log.Add($"AUTOSTART: HKEY_USERS: {ex.Message}"); }
+        return keys;
     }
 
     private Dictionary<string, Saved> Load()
