@@ -23,14 +23,14 @@ public partial class PlanEditDialog:ThemedWindow{
         WindowStateStore.Restore(this);
     }
     void Add_Click(object s,RoutedEventArgs e){
-        var d=new ActionEditDialog(_cfg){Owner=this};
+        var d=new ActionEditDialog(_cfg,null,noPlanCall:true){Owner=this};
         if(d.ShowDialog()==true&&d.Result!=null)Items.Add(d.Result);
     }
     void Edit_Click(object s,RoutedEventArgs e)=>EditAction();
     void Grid_DoubleClick(object s,MouseButtonEventArgs e)=>EditAction();
     void EditAction(){
         if(Grid.SelectedItem is not ActionSpec a)return;
-        var d=new ActionEditDialog(_cfg,a){Owner=this};
+        var d=new ActionEditDialog(_cfg,a,noPlanCall:true){Owner=this};
         if(d.ShowDialog()==true&&d.Result!=null)Items[Items.IndexOf(a)]=d.Result;
     }
     void Remove_Click(object s,RoutedEventArgs e){
