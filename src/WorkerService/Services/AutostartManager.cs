@@ -13,11 +13,11 @@ namespace MaintenanceWorker.Services;
 public sealed class AutostartManager
 {
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private static readonly (RegistryHive Hive, RegistryView View)[] RunKeys =
+    private static readonly (RegistryHive, RegistryView, string)[] RunKeys =
     {
-        (RegistryHive.CurrentUser, RegistryView.Default),
-        (RegistryHive.LocalMachine, RegistryView.Registry64),
-        (RegistryHive.LocalMachine, RegistryView.Registry32),
+        (RegistryHive.CurrentUser, RegistryView.Default, RunKey),
+        (RegistryHive.LocalMachine, RegistryView.Registry64, RunKey),
+        (RegistryHive.LocalMachine, RegistryView.Registry32, RunKey),
     };
 
     /// <summary>Key = putanja Run ključa u hiveu (za HKEY_USERS s SID-om korisnika).</summary>
@@ -44,7 +44,7 @@ public sealed class AutostartManager
         {
             var all = Load();
             var item = all.GetValueOrDefault(name) ?? new Saved();
-            foreach (var (hive, view, key) in RunKeys.Select(r => (r.Hive, r.View, RunKey)).Concat(UserRunKeys()))
+            foreach (var (hive, view, key) in RunKeys.Concat(UserRunKeys()))
             {
                 try
                 {
