@@ -113,8 +113,10 @@ public class EngineTests : ProgramFolder
         var w = Folder();
         var held = Path.Combine(w, "drzi.txt");
         File.WriteAllText(held, "");
+        var gone = Path.Combine(w, "obrisi.txt");
+        File.WriteAllText(gone, "");
         WriteCfg($$"""
-            { "nadzor": [ { "name": "Slobodan", "path": "{{w}}", "on": ["promjena"], "sacekaj-slobodan": true,
+            { "nadzor": [ { "name": "Slobodan", "path": "{{w}}", "on": ["promjena", "obrisan"], "sacekaj-slobodan": true,
                             "akcije": [ {{Echo("{basename}")}} ] } ] }
             """);
         StartEngine();
@@ -130,6 +132,11 @@ public class EngineTests : ProgramFolder
 
         WaitFor(() => OutLines().SequenceEqual(["drzi.txt"]), "fired once free");
         Assert.Contains($"OKIDANJE 'Slobodan': {held} (slobodan)", Log());
+
+        // a deleted file has nothing to be held by: it fires at once
+        File.Delete(gone);
+        WaitFor(() => OutLines().SequenceEqual(["drzi.txt", "obrisi.txt"]), "deleted file fired", 5);
+        Assert.Contains($"OKIDANJE 'Slobodan': {gone} (obrisan)", Log());
     }
 
     [Fact]

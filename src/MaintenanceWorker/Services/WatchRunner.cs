@@ -153,19 +153,23 @@ public sealed class WatchRunner : IDisposable
                 {
                     var ronKey = e.Name + "|" + fullPath;
                     var ronNow = DateTime.UtcNow;
-                    if (!_recent.TryGetValue(ronKey, out var rp) || ronNow - rp >= ActionDebounce)
-                    {
-                        _recent[ronKey] = ronNow;
-                        _log.Add($"OKIDANJE prigušeno '{e.Name}': {fullPath} — oporavak u tijeku");
-                    }
+                    lock (_recent)
+                        if (!_recent.TryGetValue(ronKey, out var rp) || ronNow - rp >= ActionDebounce)
+                        {
+                            _recent[ronKey] = ronNow;
+                            _log.Add($"OKIDANJE prigušeno '{e.Name}': {fullPath} — oporavak u tijeku");
+                        }
                 }
                 continue;
             }
             var key = e.Name + "|" + fullPath;
             var now = DateTime.UtcNow;
-            if (_recent.TryGetValue(key, out var prev) && now - prev < ActionDebounce) continue;
-            _recent[key] = now;
-            if (_recent.Count > 4096) _recent.Clear();
+            lock (_recent)
+            {
+                if (_recent.TryGetValue(key, out var prev) && now - prev < ActionDebounce) continue;
+                _recent[key] = now;
+                if (_recent.Count > 4096) _recent.Clear();
+            }
             if (e.WaitForFree && !e.Latch && !IsFree(fullPath))
             {
                 lock (_pendLock)
@@ -195,7 +199,7 @@ public sealed class WatchRunner : IDisposable
     private static bool IsFree(string path)
     {
         try { using var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None); return true; }
-        catch (IOException) { return false; }
+        catch (IOException ex) when (ex is not FileNotFoundException and not DirectoryNotFoundException) { return false; }
         catch { return true; } // nema datoteke (obrisana, dir) — nema na čemu biti zauzet
     }
 
@@ -216,7 +220,7 @@ public sealed class WatchRunner : IDisposable
         {
             _log.Add($"OKIDANJE '{p.Entry.Name}': {p.Path} (slobodan)");
             if (_status.TryGetValue(p.Entry.Name, out var st)) { st.LastFile = p.Path; st.LastTrigger = DateTime.Now; }
-            _recent[p.Entry.Name + "|" + p.Path] = DateTime.UtcNow; // +3s prigušenja kao inače
+            lock (_recent) _recent[p.Entry.Name + "|" + p.Path] = DateTime.UtcNow; // +3s prigušenja kao inače
             _actions.Run(p.Entry, p.Path);
         }
         if (++_tickNo % 5 == 0) EnsureWatchers();
