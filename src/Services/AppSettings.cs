@@ -22,7 +22,7 @@ public static class AppSettings
     {
         lock (Lock)
         {
-            var lines = ReadLines();
+            var lines = ReadLines(throwOnError: true);
             int i = Find(lines, section, key, out int end);
             if (i >= 0) lines[i] = $"{key}={value}";
             else if (end >= 0) lines.Insert(end, $"{key}={value}");
@@ -35,7 +35,7 @@ public static class AppSettings
     {
         lock (Lock)
         {
-            var lines = ReadLines();
+            var lines = ReadLines(throwOnError: true);
             int i = Find(lines, section, key, out _);
             if (i < 0) return;
             lines.RemoveAt(i);
@@ -64,10 +64,11 @@ public static class AppSettings
         return -1;
     }
 
-    private static List<string> ReadLines()
+    /// <summary>Za upis (throwOnError) greška čitanja ide dalje: prazan popis bi pri upisu izbrisao ostale postavke.</summary>
+    private static List<string> ReadLines(bool throwOnError = false)
     {
         try { return File.Exists(IniPath) ? File.ReadAllLines(IniPath, Encoding.UTF8).ToList() : new(); }
-        catch { return new(); }
+        catch when (!throwOnError) { return new(); }
     }
 
     private static void Write(List<string> lines)

@@ -59,6 +59,14 @@ public class RuleTests : ProgramFolder
             File.ReadAllLines(ini));
         Assert.Equal("http://x/a=b", AppSettings.GetValue("NADOGRADNJA", "url"));
         Assert.Equal("?", AppSettings.GetValue("Prozor", "Sifra", "?"));
+
+        // a held worker.ini: the write fails and the other settings stay
+        using (new FileStream(ini, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.ThrowsAny<IOException>(() => AppSettings.SetValue("Gui", "Theme", "Dark"));
+            Assert.ThrowsAny<IOException>(() => AppSettings.DeleteValue("Prozor", "Top"));
+        }
+        Assert.Equal(9, File.ReadAllLines(ini).Length);
     }
 
     static byte[] Json(object o) => JsonSerializer.SerializeToUtf8Bytes(o);
