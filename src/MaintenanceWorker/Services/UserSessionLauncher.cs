@@ -102,7 +102,7 @@ internal static class UserSessionLauncher
                     // exe-a; bez ovoga runtime puca prije Main() (exit 134, nema logova)
                     var cmd = $"\"{exePath}\"";
                     if (!CreateProcessAsUser(primary, exePath, cmd, nint.Zero, nint.Zero, false,
-                        CREATE_UNICODE_ENVIRONMENT, env, workingDir ?? "",
+                        CREATE_UNICODE_ENVIRONMENT, env, workingDir,
                         ref si, out var pi))
                     {
                         error = $"CreateProcessAsUser: {Err()}";
@@ -132,7 +132,7 @@ internal static class UserSessionLauncher
     private static uint ActiveSessionId()
     {
         var sid = WTSGetActiveConsoleSessionId();
-        if (sid != 0xFFFFFFFF && sid != 0)
+        if (sid != 0xFFFFFFFF && sid != 0 && WTSQueryUserToken(sid, out var token) && CloseHandle(token))
             return sid;
 
         if (!WTSEnumerateSessions(nint.Zero, 0, 1, out var list, out var count))
