@@ -25,6 +25,8 @@ public partial class ThemedMessageBox : ThemedWindow
 
         _isYesNo = buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel;
         _hasCancel = buttons == MessageBoxButton.OKCancel || buttons == MessageBoxButton.YesNoCancel;
+        // Zatvaranje prozora (X) bez gumba vrijedi kao Escape, ne kao potvrda
+        Result = _hasCancel ? MessageBoxResult.Cancel : _isYesNo ? MessageBoxResult.No : MessageBoxResult.OK;
 
         if (buttons == MessageBoxButton.OKCancel)
         {
