@@ -61,12 +61,13 @@ public class RuleTests : ProgramFolder
         Assert.Equal("?", AppSettings.GetValue("Prozor", "Sifra", "?"));
 
         // a held worker.ini: the write fails and the other settings stay
+        var kept = File.ReadAllLines(ini);
         using (new FileStream(ini, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
         {
             Assert.ThrowsAny<IOException>(() => AppSettings.SetValue("Gui", "Theme", "Dark"));
             Assert.ThrowsAny<IOException>(() => AppSettings.DeleteValue("Prozor", "Top"));
         }
-        Assert.Equal(9, File.ReadAllLines(ini).Length);
+        Assert.Equal(kept, File.ReadAllLines(ini));
     }
 
     static byte[] Json(object o) => JsonSerializer.SerializeToUtf8Bytes(o);
