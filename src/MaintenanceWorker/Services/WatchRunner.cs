@@ -26,6 +26,8 @@ public sealed class WatchRunner : IDisposable
     // Još nedostupne staze — ponovno ispitivanje u timeru dok se ne pojave
     private readonly Dictionary<string, WatchEntry> _missing = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _missLock = new();
+    // ApplyConfig (nit motora) i EnsureWatchers (timer) oba mijenjaju _byRoot
+    private readonly Lock _bindLock = new();
     private List<WatchEntry> _entries = new();
     // Prigušenje okidanja dostupnosti nakon mount intenta
     private DateTime _suppressAvailUntil = DateTime.MinValue;
@@ -40,6 +42,7 @@ public sealed class WatchRunner : IDisposable
 
     public void ApplyConfig(WorkerConfig cfg)
     {
+        using var bind = _bindLock.EnterScope();
         _fileTracker?.Dispose();
         _pollTracker?.Dispose();
         _svcWatcher?.Dispose();
@@ -223,7 +226,7 @@ public sealed class WatchRunner : IDisposable
             lock (_recent) _recent[p.Entry.Name + "|" + p.Path] = DateTime.UtcNow; // +3s prigušenja kao inače
             _actions.Run(p.Entry, p.Path);
         }
-        if (++_tickNo % 5 == 0) EnsureWatchers();
+        if (++_tickNo % 5 == 0) lock (_bindLock) EnsureWatchers();
     }
 
     // Nedostupne staze (npr. UNC koji još nije mountiran) — svakih ~10s ispitaj i armiraj kad stignu;
