@@ -154,12 +154,12 @@ public sealed class WatchRunner : IDisposable
                 // Dok procedura Poništi teče, okidanja se samo bilježe kao prigušena
                 if (latched.Resetting)
                 {
-                    var ronKey = e.Name + "|" + fullPath;
-                    var ronNow = DateTime.UtcNow;
+                    var mutedKey = e.Name + "|" + fullPath;
+                    var mutedNow = DateTime.UtcNow;
                     lock (_recent)
-                        if (!_recent.TryGetValue(ronKey, out var rp) || ronNow - rp >= ActionDebounce)
+                        if (!_recent.TryGetValue(mutedKey, out var mutedLast) || mutedNow - mutedLast >= ActionDebounce)
                         {
-                            _recent[ronKey] = ronNow;
+                            _recent[mutedKey] = mutedNow;
                             _log.Add($"OKIDANJE prigušeno '{e.Name}': {fullPath} — oporavak u tijeku");
                         }
                 }
