@@ -20,7 +20,7 @@ public partial class BaitCreateDialog : ThemedWindow
         InitializeComponent();
         ParentBox.Text = initialParent ?? "";
         NameBox.Text = "00_NEMOJ_ME_DIRATI";
-        CountBox.Text = 100.ToString();
+        CountBox.Text = "100";
     }
 
     private void CountUp_Click(object sender, RoutedEventArgs e) => Bump(+1);
@@ -64,8 +64,7 @@ public partial class BaitCreateDialog : ThemedWindow
         {
             Directory.CreateDirectory(parent);
             Cursor = Cursors.Wait;
-            string folder = DecoyGenerator.Generate(parent, name, count);
-            ResultPath = folder;
+            ResultPath = DecoyGenerator.Generate(parent, name, count);
             DialogResult = true;
         }
         catch (Exception ex)

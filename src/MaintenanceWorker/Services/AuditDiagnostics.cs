@@ -102,7 +102,7 @@ internal sealed class AuditDiagnostics : IDisposable
                     continue;
                 }
                 using var wait = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
-                wait.CancelAfter(FileLimit);
+                wait.CancelAfter(500);
                 try { await _queue.Reader.WaitToReadAsync(wait.Token); } catch (OperationCanceledException) when (!_stop.IsCancellationRequested) { }
             }
         }
@@ -188,12 +188,10 @@ internal sealed class AuditDiagnostics : IDisposable
             catch (Exception ex) { immediateError = ex.Message; }
         }
         var avail = DateTime.UtcNow; var availQpc = System.Diagnostics.Stopwatch.GetTimestamp();
-        string? cls = direct ? "direktorij" : "izravni-potomak";
-        var attribution = resolvedAudit;
-        string? attrError = immediateError;
+        var cls = direct ? "direktorij" : "izravni-potomak";
         Report(new { stavka = "dogadjaj", recordId = item.RecordId, eventUtc = item.EventUtc, callbackUtc = item.CallbackUtc,
             callbackQpc = item.CallbackQpc, putanja = item.Path, tip = item.ObjectType, access = item.Mask, pid = item.Pid,
-            slika = item.Image, klasa = cls, atribucija = attribution, atribGreska = attrError,
+            slika = item.Image, klasa = cls, atribucija = resolvedAudit, atribGreska = immediateError,
             // Udaljeni UNC zahtjev ide kroz sistemski proces s praznim imenom.
             napomena = item.Pid <= 4 && string.IsNullOrEmpty(item.Image) ? "remote-write-unattributed" : null,
             availabilityResponseUtc = avail, availabilityQpc = availQpc,

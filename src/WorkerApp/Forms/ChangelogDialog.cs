@@ -16,8 +16,7 @@ public partial class ChangelogDialog : ThemedWindow
         var path = System.IO.Path.Combine(AppContext.BaseDirectory, "ReleaseNotes.md");
         if (!File.Exists(path))
         {
-            var doc = new FlowDocument(new Paragraph(new Run("ReleaseNotes.md nije pronađen.")));
-            Rtb.Document = doc;
+            Rtb.Document = new FlowDocument(new Paragraph(new Run("ReleaseNotes.md nije pronađen.")));
             return;
         }
 
@@ -100,8 +99,7 @@ public partial class ChangelogDialog : ThemedWindow
             var text = string.Join("\n", bodyLines).Trim();
             if (text.Length > 0)
             {
-                var p = new Paragraph(new Run(text)) { Tag = "body" };
-                pendingBlocks.Add(p);
+                pendingBlocks.Add(new Paragraph(new Run(text)) { Tag = "body" });
                 hasContent = true;
             }
             bodyLines.Clear();
