@@ -97,7 +97,7 @@ namespace MaintenanceWorker.Forms
                 if (uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
                     return;
                 ev.Cancel = true;
-                try { System.Diagnostics.Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); } catch { }
+                try { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); } catch { }
             };
 
             _webView.CoreWebView2.NavigationCompleted += (_, _) => _webView.Focus();
@@ -192,7 +192,7 @@ namespace MaintenanceWorker.Forms
         void OpenMarkdown_Click(object sender, RoutedEventArgs e)
         {
             if (string.IsNullOrEmpty(_documentPath) || !File.Exists(_documentPath)) return;
-            System.Diagnostics.Process.Start(new ProcessStartInfo(_documentPath) { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(_documentPath) { UseShellExecute = true });
         }
 
         /// <summary>Prijedlog imena PDF-a: aplikacija, pa naslov odabrane teme.</summary>

@@ -8,7 +8,7 @@ internal sealed class AuditOperationJournal
     internal string? Error { get; private set; }
     internal string? ProjectionError { get; private set; }
     internal bool Healthy { get; private set; } = true;
-    internal AuditOperationJournal.Entry[] Pending
+    internal Entry[] Pending
         => _pending.Values.ToArray();
     internal string[] Roots => _roots.ToArray();
 
@@ -16,7 +16,7 @@ internal sealed class AuditOperationJournal
     private readonly Dictionary<Guid, Entry> _pending = [];
     private readonly HashSet<string> _roots = new(
         StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, AuditOperationJournal.State> _states =
+    private readonly Dictionary<string, State> _states =
         new(StringComparer.OrdinalIgnoreCase);
     private bool _loaded;
 

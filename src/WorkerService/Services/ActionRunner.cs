@@ -226,7 +226,7 @@ public sealed class ActionRunner
                 if (string.IsNullOrWhiteSpace(e.Service)) Issue($"'{e.Name}': servis bez imena");
                 else
                 {
-                    try { using var sc = new System.ServiceProcess.ServiceController(e.Service); _ = sc.Status; }
+                    try { using var sc = new ServiceController(e.Service); _ = sc.Status; }
                     catch { Issue($"'{e.Name}': servis '{e.Service}' ne postoji"); }
                 }
             }
@@ -255,7 +255,7 @@ public sealed class ActionRunner
         {
             try
             {
-                using var tc = new System.Net.Sockets.TcpClient();
+                using var tc = new TcpClient();
                 var ar = tc.BeginConnect(_smtp.Host, _smtp.Port, null, null);
                 if (!ar.AsyncWaitHandle.WaitOne(3000)) Issue($"smtp {_smtp.Host}:{_smtp.Port} — ne spaja se (timeout)");
                 else { tc.EndConnect(ar); _log.Add($"PROVJERA: smtp {_smtp.Host}:{_smtp.Port} — dostupan"); }
@@ -386,7 +386,7 @@ public sealed class ActionRunner
             if (head.Length >= 2 && head[0] == 0xFE && head[1] == 0xFF) return Encoding.BigEndianUnicode;
             try { new UTF8Encoding(false, true).GetString(head); return Encoding.UTF8; }
             catch (DecoderFallbackException) { /* nije ispravan UTF-8 → ACP */ }
-            Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(0); // ACP sustava (cp1250/1252)
         }
         catch { return Encoding.UTF8; }
@@ -414,8 +414,8 @@ public sealed class ActionRunner
         if (entry.Type.Equals("mapa", StringComparison.OrdinalIgnoreCase)
             && !string.IsNullOrEmpty(entry.Path))
         {
-            try { files.AddRange(System.IO.Directory.EnumerateFiles(
-                entry.Path, "*", System.IO.SearchOption.AllDirectories).Take(500)); }
+            try { files.AddRange(Directory.EnumerateFiles(
+                entry.Path, "*", SearchOption.AllDirectories).Take(500)); }
             catch { }
         }
         return files.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -428,7 +428,7 @@ public sealed class ActionRunner
         var holders = RestartManager.GetLockingProcesses(files);
         if (holders.Count == 0 && files.Count > 1)
         {
-            System.Threading.Thread.Sleep(200);
+            Thread.Sleep(200);
             holders = RestartManager.GetLockingProcesses(files);
         }
         return holders;
@@ -951,7 +951,7 @@ public sealed class ActionRunner
         try
         {
             return Dns.GetHostAddresses(host)
-                .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.ToString();
+                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork)?.ToString();
         }
         catch { return null; }
     }
