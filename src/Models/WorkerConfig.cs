@@ -112,7 +112,7 @@ public sealed class WatchEntry
     public string? Service { get; set; }
 
     [JsonPropertyName("type")]
-    public string Type { get; set; } = "mapa"; // mapa | fajl
+    public string Type { get; set; } = "mapa"; // mapa | datoteka | servis
 
     /// <summary>Za type = mapa: filter naziva (*, *.log …). Za type = fajl: stvarni naziv fajla.</summary>
     [JsonPropertyName("match")]

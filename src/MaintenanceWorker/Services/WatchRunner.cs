@@ -51,7 +51,7 @@ public sealed class WatchRunner : IDisposable
         lock (_missLock) _missing.Clear();
         lock (_pendLock) _pending.Clear();
         _entries = cfg.Watch ?? [];
-        _actions.SetConfig(cfg);   // slotovi/emailovi za ucini[n] — i bez nadzora valja postaviti
+        _actions.SetConfig(cfg);   // smtp, planovi, sync programi, diskovi — i bez nadzora valja postaviti
         foreach (var e in _entries)
             _status[e.Name] = new EntryStatus { Name = e.Name };
         // Zasun preživljava restart workera; state.json ga daje, config je autoritet za ostalo
@@ -369,7 +369,7 @@ public sealed class WatchRunner : IDisposable
 
     public void Ukini(int id) => _actions.Ukini(id);
 
-    // UKINI SVE ["zapis"] — ubij sve podignute zvonike (bez zapisa) ili one jednog zapisa
+    // UKINI SVE ["zapis"] — ukini sve ukinjive akcije iz Dnevnika (bez zapisa) ili one jednog zapisa
     public void UkiniSve(string? zapis) => _actions.UkiniSve(zapis);
 
     public void Dispose()
