@@ -134,7 +134,7 @@ internal sealed class AuditDiagnostics : IDisposable
         _watcher.Enabled = true;
         ReconcilePending();
         _nextSweep = DateTime.UtcNow;
-        Report(new { stavka = "ukljuceno", mape = roots, spavasB = config.MaintainSacl, marginaMs = config.CreationMarginMs, politikaUspjeha = _policySuccess, qpcFrekv = System.Diagnostics.Stopwatch.Frequency, napomena = "Bez suspenzije/novih panicnih akcija; globalnu audit politiku postavlja administrator." });
+        Report(new { stavka = "ukljuceno", mape = roots, odrzavajSacl = config.MaintainSacl, marginaMs = config.CreationMarginMs, politikaUspjeha = _policySuccess, qpcFrekv = System.Diagnostics.Stopwatch.Frequency, napomena = "Bez suspenzije/novih panicnih akcija; globalnu audit politiku postavlja administrator." });
     }
 
     void Receive(int generation, string[] roots, System.Diagnostics.Eventing.Reader.EventRecordWrittenEventArgs args)
