@@ -175,23 +175,23 @@ internal sealed class AuditDiagnostics : IDisposable
             string.Equals(Path.GetDirectoryName(item.Path), r, StringComparison.OrdinalIgnoreCase));
         if (root == null) return;
         Latch(root);
-        var direct = item.Path.Equals(root, StringComparison.OrdinalIgnoreCase);
-        AuditProcessResolver.Result? resolvedAudit = null;
-        string? immediateError = null;
-        if (!direct && (item.Mask & 6u) != 0)
+        var isRoot = item.Path.Equals(root, StringComparison.OrdinalIgnoreCase);
+        AuditProcessResolver.Result? attribution = null;
+        string? attributionError = null;
+        if (!isRoot && (item.Mask & 6u) != 0)
         {
             try
             {
                 AuditObjectSecurity.ValidateFile(root, item.Path);
-                resolvedAudit = _resolver.Resolve(item.Pid, item.Image, item.EventUtc, _config.CreationMarginMs);
+                attribution = _resolver.Resolve(item.Pid, item.Image, item.EventUtc, _config.CreationMarginMs);
             }
-            catch (Exception ex) { immediateError = ex.Message; }
+            catch (Exception ex) { attributionError = ex.Message; }
         }
         var avail = DateTime.UtcNow; var availQpc = System.Diagnostics.Stopwatch.GetTimestamp();
-        var cls = direct ? "direktorij" : "izravni-potomak";
+        var cls = isRoot ? "direktorij" : "izravni-potomak";
         Report(new { stavka = "dogadjaj", recordId = item.RecordId, eventUtc = item.EventUtc, callbackUtc = item.CallbackUtc,
             callbackQpc = item.CallbackQpc, putanja = item.Path, tip = item.ObjectType, access = item.Mask, pid = item.Pid,
-            slika = item.Image, klasa = cls, atribucija = resolvedAudit, atribGreska = immediateError,
+            slika = item.Image, klasa = cls, atribucija = attribution, atribGreska = attributionError,
             // Udaljeni UNC zahtjev ide kroz sistemski proces s praznim imenom.
             napomena = item.Pid <= 4 && string.IsNullOrEmpty(item.Image) ? "remote-write-unattributed" : null,
             availabilityResponseUtc = avail, availabilityQpc = availQpc,
@@ -199,7 +199,7 @@ internal sealed class AuditDiagnostics : IDisposable
             availabilityLagQpcMs = System.Diagnostics.Stopwatch.GetElapsedTime(item.CallbackQpc, availQpc).TotalMilliseconds,
             availabilitySource = true, saclMaintainedOnResponse = _config.MaintainSacl });
         if (!_config.MaintainSacl) return;
-        if (direct) Sweep(root, item.RecordId); else Maintain(root, item.Path, false, item.RecordId);
+        if (isRoot) Sweep(root, item.RecordId); else Maintain(root, item.Path, false, item.RecordId);
     }
 
     void Sweep(string root, long? cause = null)
@@ -251,7 +251,7 @@ internal sealed class AuditDiagnostics : IDisposable
                 try { prepared = !AuditObjectSecurity.NeedsRootPrepare(path); } catch { }
             if (!prepared) return false;
         }
-        var pendingObject = _journal.ObjectIdOf(path);
+        var expectedObjectId = _journal.ObjectIdOf(path);
         Guid? operationId = null;
         bool supported;
         try
@@ -264,10 +264,10 @@ internal sealed class AuditDiagnostics : IDisposable
                 if (!_stateHealthy) throw new IOException("Trajni alarm nije zapisan.");
                 operationId = _journal.Begin(root, change, cause);
             }, _checkpoint);
-            var mismatch = outcome.ObjectId != null && pendingObject != null && outcome.ObjectId != pendingObject;
+            var mismatch = outcome.ObjectId != null && expectedObjectId != null && outcome.ObjectId != expectedObjectId;
             if (mismatch)
             {
-                Latch(root); Report(new { stavka = "zdravlje-neusklađenost", putanja = path, ocekivanObjekt = pendingObject, stvarnObjekt = outcome.ObjectId, cause });
+                Latch(root); Report(new { stavka = "zdravlje-neusklađenost", putanja = path, ocekivanObjekt = expectedObjectId, stvarnObjekt = outcome.ObjectId, cause });
                 // Brza ponovljena zamjena istog imena.
                 var now = DateTime.UtcNow; if (!_swaps.TryGetValue(path, out var list)) _swaps[path] = list = new Queue<DateTime>();
                 list.Enqueue(now); while (list.Count > 0 && now - list.Peek() > TimeSpan.FromSeconds(60)) list.Dequeue();
