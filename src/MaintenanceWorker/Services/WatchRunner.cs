@@ -149,10 +149,10 @@ public sealed class WatchRunner : IDisposable
             if (e.On.Count > 0 && !e.On.Any(o => o.Equals(kindStr, StringComparison.OrdinalIgnoreCase))) continue;
             if (!FileSystemName.MatchesSimpleExpression(b.Match, Path.GetFileName(fullPath), true)) continue;
             // Zasun: dok je ON, okidanje se gasi; gumb Poništi kreće proceduru
-            if (_status.TryGetValue(e.Name, out var latched) && latched.Latched)
+            if (_status.TryGetValue(e.Name, out var status) && status.Latched)
             {
                 // Dok procedura Poništi teče, okidanja se samo bilježe kao prigušena
-                if (latched.Resetting)
+                if (status.Resetting)
                 {
                     var mutedKey = e.Name + "|" + fullPath;
                     var mutedNow = DateTime.UtcNow;
@@ -191,7 +191,7 @@ public sealed class WatchRunner : IDisposable
             if (_status.TryGetValue(e.Name, out var st)) { st.LastFile = fullPath; st.LastTrigger = DateTime.Now; }
             if (e.Latch)
             {
-                if (latched != null) latched.Latched = true;
+                if (status != null) status.Latched = true;
                 _log.Add($"ZASUN '{e.Name}' postavljen — čeka poništenje");
             }
             _actions.Run(e, fullPath);
@@ -208,7 +208,7 @@ public sealed class WatchRunner : IDisposable
 
     private void FreeTick(object? _)
     {
-        List<PendingFire> expired = [];
+        List<PendingFire> ready = [];
         lock (_pendLock)
         {
             foreach (var kv in _pending.ToList())
@@ -216,10 +216,10 @@ public sealed class WatchRunner : IDisposable
                 var p = kv.Value;
                 if (!IsFree(p.Path) && DateTime.UtcNow - p.FirstSeen <= FreeMaxWait) continue;
                 _pending.Remove(kv.Key);
-                expired.Add(p);
+                ready.Add(p);
             }
         }
-        foreach (var p in expired)
+        foreach (var p in ready)
         {
             _log.Add($"OKIDANJE '{p.Entry.Name}': {p.Path} (slobodan)");
             if (_status.TryGetValue(p.Entry.Name, out var st)) { st.LastFile = p.Path; st.LastTrigger = DateTime.Now; }
@@ -277,9 +277,9 @@ public sealed class WatchRunner : IDisposable
     private void FireAvail(WatchEntry e, string root, string kindStr)
     {
         if (!e.On.Any(o => o.Equals(kindStr, StringComparison.OrdinalIgnoreCase))) return;
-        if (_status.TryGetValue(e.Name, out var latched) && latched.Latched)
+        if (_status.TryGetValue(e.Name, out var status) && status.Latched)
         {
-            if (latched.Resetting)
+            if (status.Resetting)
                 _log.Add($"OKIDANJE prigušeno '{e.Name}': {root} ({kindStr}) — oporavak u tijeku");
             return;
         }
@@ -287,7 +287,7 @@ public sealed class WatchRunner : IDisposable
         if (_status.TryGetValue(e.Name, out var st)) { st.LastFile = root; st.LastTrigger = DateTime.Now; }
         if (e.Latch)
         {
-            if (latched != null) latched.Latched = true;
+            if (status != null) status.Latched = true;
             _log.Add($"ZASUN '{e.Name}' postavljen — čeka poništenje");
         }
         _actions.Run(e, root);
@@ -343,7 +343,7 @@ public sealed class WatchRunner : IDisposable
     {
         var latched = _entries.Where(e => e.Latch).ToList();
         if (latched.Count == 0) { _log.Add("PANIKA: nema zapisa sa zasunom — ništa za okinuti"); return; }
-        var excluded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var donePlans = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var e in latched)
         {
             _log.Add($"PANIKA '{e.Name}'");
@@ -354,7 +354,7 @@ public sealed class WatchRunner : IDisposable
                 st.LastFile = "(ručna panika)";
                 st.LastTrigger = DateTime.Now;
             }
-            _actions.Run(e, "(ručna panika)", excluded, "ručna panika");
+            _actions.Run(e, "(ručna panika)", donePlans, "ručna panika");
         }
     }
 

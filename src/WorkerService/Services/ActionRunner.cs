@@ -204,8 +204,8 @@ public sealed class ActionRunner
         if (type == "odblokiraj-share") { _log.Add(pre + ": odblokiraj-share — bi skinuo MW-smb-in"); return; }
         if (type == "odmrzni")
         {
-            var ev = ReadFrozen();
-            _log.Add(ev.Count == 0 ? pre + ": odmrzni — nema smrznutih" : pre + ": odmrzni — bi odmrznuo: " + string.Join(", ", ev.Values));
+            var frozen = ReadFrozen();
+            _log.Add(frozen.Count == 0 ? pre + ": odmrzni — nema smrznutih" : pre + ": odmrzni — bi odmrznuo: " + string.Join(", ", frozen.Values));
             return;
         }
         if (type == "izvrsi-plan") { RunPlan(entry, target, file, reset, trigger, sim: true); return; }
@@ -591,7 +591,7 @@ public sealed class ActionRunner
                     $"-NoProfile -Command \"(Get-Partition -DriveLetter {d.Slovo.TrimEnd(':')} -ErrorAction SilentlyContinue | Select-Object -First 1).DiskNumber\"", 15000)?.Trim();
                 int code = RunProc("powershell",
                     $"-NoProfile -Command \"$p=Get-Partition -DriveLetter {d.Slovo.TrimEnd(':')} -ErrorAction SilentlyContinue | Select-Object -First 1; if ($p) {{ Set-Disk -Number $p.DiskNumber -IsOffline $true }}\"", 20000);
-                if (code == 0 && int.TryParse(num, out var dn)) { var om = ReadOfflineMap(); om[d.Slovo] = dn; WriteOfflineMap(om); }
+                if (code == 0 && int.TryParse(num, out var dn)) { var map = ReadOfflineMap(); map[d.Slovo] = dn; WriteOfflineMap(map); }
                 _log.Add($"AKCIJA '{entry.Name}': odmontiraj {d.Slovo} -> " + (code == 0 ? "offline" : $"izlaz {code}"));
             }
             else
