@@ -39,7 +39,7 @@ public sealed class MailService
 
             var msg = new MimeMessage();
             msg.From.Add(MailboxAddress.Parse(from));
-            foreach (var a in to!.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var a in to.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
                 msg.To.Add(MailboxAddress.Parse(a.Trim()));
             msg.Subject = subject;
             // normalizacija prijeloma redaka na CRLF

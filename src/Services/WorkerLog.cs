@@ -74,14 +74,14 @@ public sealed class WorkerLog
         }
     }
 
-    /// <summary>Zadnjih maxChars znakova — log zna narasti, učitavanje cijelog file-a bi zaleđivalo UI.</summary>
-    public string Tail(int maxChars = 32 * 1024)
+    /// <summary>Zadnjih tailBytes bajtova — log zna narasti, učitavanje cijelog file-a bi zaleđivalo UI.</summary>
+    public string Tail(int tailBytes = 32 * 1024)
     {
         try
         {
             if (!File.Exists(_path)) return "";
             using FileStream fs = new(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            long start = Math.Max(0, fs.Length - maxChars);
+            long start = Math.Max(0, fs.Length - tailBytes);
             fs.Seek(start, SeekOrigin.Begin);
             using StreamReader sr = new(fs, Encoding.UTF8);
             string content = sr.ReadToEnd();

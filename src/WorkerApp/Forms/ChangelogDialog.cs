@@ -13,7 +13,7 @@ public partial class ChangelogDialog : ThemedWindow
     {
         InitializeComponent();
 
-        var path = System.IO.Path.Combine(AppContext.BaseDirectory, "ReleaseNotes.md");
+        var path = Path.Combine(AppContext.BaseDirectory, "ReleaseNotes.md");
         if (!File.Exists(path))
         {
             Rtb.Document = new FlowDocument(new Paragraph(new Run("ReleaseNotes.md nije pronađen.")));
