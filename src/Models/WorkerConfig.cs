@@ -114,7 +114,7 @@ public sealed class WatchEntry
     [JsonPropertyName("type")]
     public string Type { get; set; } = "mapa"; // mapa | datoteka | servis
 
-    /// <summary>Za type = mapa: filter naziva (*, *.log …). Za type = fajl: stvarni naziv fajla.</summary>
+    /// <summary>Za type = mapa: filter naziva (*, *.log …). Za type = datoteka: stvarni naziv datoteke, iz path.</summary>
     [JsonPropertyName("match")]
     public string Match { get; set; } = "*";
 

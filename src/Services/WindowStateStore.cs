@@ -4,7 +4,7 @@ namespace MaintenanceWorker.Services;
 
 /// <summary>
 /// Pamti poziciju, veličinu i maximize stanje prozora svakog ekrana.
-/// Svaki prozor zove Restore() jednom iz OnSourceInitialized — tad još nema
+/// Svaki prozor zove Restore() jednom iz konstruktora, nakon InitializeComponent — tad još nema
 /// layouta, pa Width/Height stoje na default-vrijednostima iz XAML-a i smijemo
 /// ih bez straha prepisati.
 ///

@@ -7,7 +7,7 @@ using System.Windows.Input;
 namespace MaintenanceWorker.Forms;
 
 /// <summary>
-/// Drag-to-reorder za WPF DataGrid. Povuci red pritiskom negdje osim u Button (poput ⋮⋮ dugmeta).
+/// Drag-to-reorder za WPF DataGrid. Povuci red pritiskom negdje osim u Button.
 /// Nakon drop-a, novi redoslijed se reflektuje u items ObservableCollection-u i poziva onReordered callback.
 /// </summary>
 public static partial class DataGridDrag
@@ -18,7 +18,7 @@ public static partial class DataGridDrag
 
         grid.PreviewMouseLeftButtonDown += (s, e) =>
         {
-            // Ignore ako je kliknuto na Button unutar reda (poput ⋮⋮ drag dugmeta).
+            // Ignore ako je kliknuto na Button unutar reda.
             if (FindAncestor<Button>(e.OriginalSource as DependencyObject) != null)
             {
                 start = null;
