@@ -25,7 +25,7 @@ public partial class ThemedMessageBox : ThemedWindow
 
         _isYesNo = buttons == MessageBoxButton.YesNo || buttons == MessageBoxButton.YesNoCancel;
         _hasCancel = buttons == MessageBoxButton.OKCancel || buttons == MessageBoxButton.YesNoCancel;
-        // Zatvaranje prozora (X) bez gumba vrijedi kao Escape, ne kao potvrda
+        // Odgovor za Escape i zatvaranje prozora (X) bez gumba, ne potvrda
         Result = _hasCancel ? MessageBoxResult.Cancel : _isYesNo ? MessageBoxResult.No : MessageBoxResult.OK;
 
         if (buttons == MessageBoxButton.OKCancel)
@@ -109,11 +109,6 @@ public partial class ThemedMessageBox : ThemedWindow
         Close();
     }
 
-    protected override void OnEscapePressed()
-    {
-        Result = _hasCancel ? MessageBoxResult.Cancel
-               : _isYesNo ? MessageBoxResult.No
-               : MessageBoxResult.OK;
-        Close();
-    }
+    // Result već drži odgovor za Escape (postavljen u konstruktoru, isti kao za X)
+    protected override void OnEscapePressed() => Close();
 }
