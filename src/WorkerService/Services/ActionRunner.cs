@@ -587,11 +587,11 @@ public sealed class ActionRunner
             }
             else if (d.Razina.Equals("offline", StringComparison.OrdinalIgnoreCase))
             {
-                var num = RunProcOut("powershell",
+                var diskNumber = RunProcOut("powershell",
                     $"-NoProfile -Command \"(Get-Partition -DriveLetter {d.Slovo.TrimEnd(':')} -ErrorAction SilentlyContinue | Select-Object -First 1).DiskNumber\"", 15000)?.Trim();
                 int code = RunProc("powershell",
                     $"-NoProfile -Command \"$p=Get-Partition -DriveLetter {d.Slovo.TrimEnd(':')} -ErrorAction SilentlyContinue | Select-Object -First 1; if ($p) {{ Set-Disk -Number $p.DiskNumber -IsOffline $true }}\"", 20000);
-                if (code == 0 && int.TryParse(num, out var dn)) { var map = ReadOfflineMap(); map[d.Slovo] = dn; WriteOfflineMap(map); }
+                if (code == 0 && int.TryParse(diskNumber, out var dn)) { var map = ReadOfflineMap(); map[d.Slovo] = dn; WriteOfflineMap(map); }
                 _log.Add($"AKCIJA '{entry.Name}': odmontiraj {d.Slovo} -> " + (code == 0 ? "offline" : $"izlaz {code}"));
             }
             else
