@@ -103,7 +103,7 @@ public sealed class WatchRunner : IDisposable
 
     private void BindEntry(WatchEntry e, string root, bool fileOnly)
     {
-        var match = fileOnly ? Path.GetFileName(e.Path)! : (string.IsNullOrEmpty(e.Match) ? "*" : e.Match);
+        var match = fileOnly ? Path.GetFileName(e.Path!.Trim()) : (string.IsNullOrEmpty(e.Match) ? "*" : e.Match);
         if (!_byRoot.TryGetValue(root, out var list)) _byRoot[root] = list = [];
         list.Add(new Bound { Entry = e, Match = match });
         if (root.StartsWith("\\\\", StringComparison.Ordinal))
