@@ -384,7 +384,7 @@ public sealed class ActionRunner
             if (head.Length >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF) return Encoding.UTF8;
             if (head.Length >= 2 && head[0] == 0xFF && head[1] == 0xFE) return Encoding.Unicode;
             if (head.Length >= 2 && head[0] == 0xFE && head[1] == 0xFF) return Encoding.BigEndianUnicode;
-            try { new UTF8Encoding(false, true).GetString(head); return Encoding.UTF8; }
+            try { new UTF8Encoding(false, true).GetDecoder().GetCharCount(head, 0, head.Length, flush: false); return Encoding.UTF8; }   // znak presječen na kraju glave nije greška
             catch (DecoderFallbackException) { /* nije ispravan UTF-8 → ACP */ }
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(0); // ACP sustava (cp1250/1252)
