@@ -49,15 +49,22 @@ public sealed class PollTracker : IDisposable
             foreach (var (path, r) in roots)
             {
                 Dictionary<string, (long, DateTime)> now;
-                try { now = Scan(path, r); }
+                string[] matches;
+                lock (_roots) matches = [.. r.Matches];
+                try { now = Scan(path, matches); }
                 catch (Exception ex)
                 {
                     if (r.Files != null) _log($"PollTracker: '{path}' nedostupan — {ex.Message}");
                     r.Files = null;
                     continue;
                 }
-                var before = r.Files;
-                r.Files = now;
+                Dictionary<string, (long, DateTime)>? before;
+                lock (_roots)
+                {
+                    if (r.Matches.Count != matches.Length) continue;   // Track je usred skeniranja dodao uzorak — snimka iznova
+                    before = r.Files;
+                    r.Files = now;
+                }
                 if (before == null) continue;
                 foreach (var (f, st) in now)
                     if (!before.TryGetValue(f, out var old)) Raise(path, f, WatchEventKind.Create);
@@ -69,13 +76,13 @@ public sealed class PollTracker : IDisposable
         finally { Volatile.Write(ref _busy, 0); }
     }
 
-    private static Dictionary<string, (long, DateTime)> Scan(string path, Root r)
+    private static Dictionary<string, (long, DateTime)> Scan(string path, string[] matches)
     {
         if (!Directory.Exists(path)) throw new DirectoryNotFoundException("ne postoji");
         var opts = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
         var files = new Dictionary<string, (long, DateTime)>(StringComparer.OrdinalIgnoreCase);
         foreach (var fi in new DirectoryInfo(path).EnumerateFiles("*", opts))
-            if (r.Matches.Any(m => FileSystemName.MatchesSimpleExpression(m, fi.Name, true)))
+            if (matches.Any(m => FileSystemName.MatchesSimpleExpression(m, fi.Name, true)))
                 files[fi.FullName] = (fi.Length, fi.LastWriteTimeUtc);
         return files;
     }
