@@ -88,6 +88,7 @@ public sealed class AutostartManager
                 _log.Add($"AUTOSTART: '{name}' — nema spremljene stavke za vratiti");
                 return;
             }
+            var failed = new Saved();   // što se nije vratilo ostaje spremljeno
             foreach (var v in item.Run)
             {
                 try
@@ -97,7 +98,7 @@ public sealed class AutostartManager
                     k.SetValue(name, v.Data, v.Kind);
                     _log.Add($"AUTOSTART: '{name}' vraćen u {v.Hive}\\{v.Key} ({v.View})");
                 }
-                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {v.Hive}\\{v.Key}: {ex.Message}"); }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' {v.Hive}\\{v.Key}: {ex.Message}"); failed.Run.Add(v); }
             }
             if (item.TaskXml != null)
             {
@@ -107,10 +108,12 @@ public sealed class AutostartManager
                     File.WriteAllText(xmlPath, item.TaskXml, Encoding.Unicode);
                     int code = ActionRunner.RunProc("schtasks", $"/Create /TN \"{name}\" /XML \"{xmlPath}\" /F", 15000);
                     File.Delete(xmlPath);
+                    if (code != 0) failed.TaskXml = item.TaskXml;
                     _log.Add($"AUTOSTART: '{name}' zadatak vraćen -> izlaz {code}");
                 }
-                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' schtasks: {ex.Message}"); }
+                catch (Exception ex) { _log.Add($"AUTOSTART: '{name}' schtasks: {ex.Message}"); failed.TaskXml = item.TaskXml; }
             }
+            if (failed.Run.Count > 0 || failed.TaskXml != null) all[name] = failed;
             Save(all);
         }
     }
