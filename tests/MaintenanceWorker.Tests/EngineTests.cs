@@ -344,10 +344,10 @@ public class EngineTests : ProgramFolder
         CmdFile.Send("ukini.1");
         Command("ukini-sve");
         WaitLog("UKINI #3: izoliraj  — ukinuto");
+        WaitLog("UKINI #1: već ukinuto — preskačem");   // the second ukini.1 may come after ukini-sve
 
         var log = Log();
         Assert.Contains("UKINI #2: 'pokreni' nije ukinjivo", log);
-        Assert.Contains("UKINI #1: već ukinuto — preskačem", log);
         Assert.Contains("UKINI SVE (svi zapisi): 2 ukinjivih akcija", log);
         Assert.True(log.IndexOf("UKINI #4: fw-block MW-sync-Sync — ukinuto") < log.IndexOf("UKINI #3:"));
         Assert.Equal([true, false, true, true], Journal().Select(d => d.Ukinjeno));
